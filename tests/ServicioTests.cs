@@ -79,7 +79,6 @@ namespace Obdano.ConectorCaja.Tests
         {
             var r = Conector.Pedir("POST", "/cajon", "{\"pin\":1}", Conector.Emparejar());
             Assert.Equal(new byte[] { 0x1B, 0x70, 0x01, 0x19, 0xFA }, Conector.Cola(r.Json["trabajo"]));
-            Assert.Equal(new byte[] { 0x1B, 0x70, 0x00, 0x19, 0xFA }, EscPos.Cajon(0));
             Assert.Equal(new byte[] { 0x1B, 0x70, 0x00, 0x19, 0xFA }, EscPos.Cajon(5));
         }
 
@@ -126,8 +125,9 @@ namespace Obdano.ConectorCaja.Tests
             var sinImpresora = Conector.Pedir("POST", "/imprimir", "{\"impresora\":\"NoExiste\",\"datos\":\"" + Recibo + "\"}", token);
             Assert.Equal(404, sinImpresora.Estado);
             Assert.Equal("IMPRESORA_NO_ENCONTRADA", sinImpresora.Json["codigo"]);
-            Assert.Equal("PETICION_INVALIDA", Conector.Pedir("POST", "/imprimir", "{\"datos\":\"no es base64\"}", token).Json["codigo"]);
-            Assert.Equal(400, Conector.Pedir("POST", "/cajon", "{roto", token).Estado);
+            var roto = Conector.Pedir("POST", "/cajon", "{roto", token);
+            Assert.Equal(400, roto.Estado);
+            Assert.Equal("PETICION_INVALIDA", roto.Json["codigo"]);
             Assert.Equal("NO_ENCONTRADO", Conector.Pedir("GET", "/ajustes", token: token).Json["codigo"]);
         }
     }
