@@ -89,8 +89,7 @@ namespace Obdano.ConectorCaja
             try
             {
                 string impresora = RawPrinter.Resolver(null);
-                int trabajo = RawPrinter.Imprimir(impresora, EscPos.PaginaPrueba(impresora), "Página de prueba", null);
-                Registro.Info("Página de prueba en \"" + impresora + "\": trabajo " + trabajo + ".");
+                Servidor.Enviar(impresora, EscPos.PaginaPrueba(impresora), "Página de prueba", null);
             }
             catch (ErrorCaja ex)
             {

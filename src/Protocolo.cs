@@ -89,10 +89,7 @@ namespace Obdano.ConectorCaja
         public int Estado;
         public ErrorCaja(string codigo, string mensaje, int estado) : base(mensaje) { Codigo = codigo; Estado = estado; }
     }
-}
 
-namespace Obdano.ConectorCaja
-{
     /// <summary>
     /// The local HTTP service that the web point of sale calls: a TcpListener on 127.0.0.1:App.Puerto,
     /// one request per connection, answered with Connection: close.
@@ -225,9 +222,17 @@ namespace Obdano.ConectorCaja
                 documento = "Abrir cajón";
             }
             else datos = EscPos.PaginaPrueba(impresora);
+            return Json.Obj("ok", true, "impresora", impresora, "trabajo", Enviar(impresora, datos, documento, archivo));
+        }
+
+        /// <summary>
+        /// Prints through RawPrinter and logs the job; the tray's test page goes through here too.
+        /// </summary>
+        public static int Enviar(string impresora, byte[] datos, string documento, string archivo)
+        {
             int trabajo = RawPrinter.Imprimir(impresora, datos, documento, archivo);
             Registro.Info(documento + " en \"" + impresora + "\": trabajo " + trabajo + ", " + datos.Length + " bytes.");
-            return Json.Obj("ok", true, "impresora", impresora, "trabajo", trabajo);
+            return trabajo;
         }
 
         static void Escribir(Stream s, int estado, Dictionary<string, object> respuesta, string origen)
