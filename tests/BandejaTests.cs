@@ -28,11 +28,6 @@ namespace Obdano.ConectorCaja.Tests
             return i;
         }
 
-        static string Guardado(string campo)
-        {
-            return Regex.Match(File.ReadAllText(App.RutaConfig), "\"" + campo + "\": \"?([^\",\r\n]*)").Groups[1].Value;
-        }
-
         [Fact]
         public void La_primera_vez_registra_el_arranque_con_Windows()
         {
@@ -43,22 +38,22 @@ namespace Obdano.ConectorCaja.Tests
         [Fact]
         public void Nuevo_codigo_cambia_y_guarda_el_codigo_que_muestra_el_menu()
         {
-            string antes = Guardado("codigo");
+            string antes = Conector.Guardado().codigo;
             Assert.Equal("Código: " + antes, Opcion("Código").Text);
             Opcion("Nuevo código").PerformClick();
-            Assert.NotEqual(antes, Guardado("codigo"));
-            Assert.Equal("Código: " + Guardado("codigo"), Opcion("Código").Text);
+            Assert.NotEqual(antes, Conector.Guardado().codigo);
+            Assert.Equal("Código: " + Conector.Guardado().codigo, Opcion("Código").Text);
         }
 
         [Fact]
         public void Elegir_impresora_se_guarda_y_la_usa_la_siguiente_impresion()
         {
             Opcion("Impresora", "Termica2").PerformClick();
-            Assert.Equal("Termica2", Guardado("impresora"));
+            Assert.Equal("Termica2", Conector.Guardado().impresora);
             Assert.True(Opcion("Impresora", "Termica2").Checked);
             Assert.Equal("Termica2", RawPrinter.Resolver(null));
             Opcion("Impresora", "Predeterminada de Windows (Termica)").PerformClick();
-            Assert.Equal("", Guardado("impresora"));
+            Assert.Equal("", Conector.Guardado().impresora);
             Assert.Equal("Termica", RawPrinter.Resolver(null));
         }
 
@@ -66,11 +61,11 @@ namespace Obdano.ConectorCaja.Tests
         public void Pin_5_se_guarda_y_lo_usa_el_siguiente_cajon()
         {
             Opcion("Cajón", "Pin 5").PerformClick();
-            Assert.Equal("1", Guardado("pinCajon"));
+            Assert.Equal(1, Conector.Guardado().pinCajon);
             var r = Conector.Pedir("POST", "/cajon", "{}", Conector.Emparejar());
             Assert.Equal(new byte[] { 0x1B, 0x70, 0x01, 0x19, 0xFA }, Conector.Cola(r.Json["trabajo"]));
             Opcion("Cajón", "Pin 2").PerformClick();
-            Assert.Equal("0", Guardado("pinCajon"));
+            Assert.Equal(0, Conector.Guardado().pinCajon);
         }
 
         [Fact]

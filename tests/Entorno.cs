@@ -75,6 +75,12 @@ namespace Obdano.ConectorCaja.Tests
             return (string)Pedir("POST", "/emparejar", "{\"codigo\":\"" + codigo + "\",\"equipo\":\"Caja de prueba\"}").Json["token"];
         }
 
+        /// <summary>config.json as it is saved on disk.</summary>
+        public static ConfigDatos Guardado()
+        {
+            return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<ConfigDatos>(File.ReadAllText(App.RutaConfig));
+        }
+
         /// <summary>The bytes that a CUPS job received, from the job file that cupsd keeps in its spool.</summary>
         public static byte[] Cola(object trabajo)
         {

@@ -21,7 +21,7 @@ namespace Obdano.ConectorCaja.Tests
         {
             CargarDesde("{roto");
             Assert.Equal("{roto", File.ReadAllText(App.RutaConfig + ".danado"));
-            var guardado = new JavaScriptSerializer().Deserialize<ConfigDatos>(File.ReadAllText(App.RutaConfig));
+            var guardado = Conector.Guardado();
             Assert.Matches("^[0-9]{6}$", guardado.codigo);
             Assert.Equal(Config.D.secreto, guardado.secreto);
         }
@@ -34,7 +34,7 @@ namespace Obdano.ConectorCaja.Tests
             Assert.Equal(43, Config.D.secreto.Length);
             Assert.Equal(0, Config.D.pinCajon);
             Assert.Equal("Termica2", Config.D.impresora);
-            Assert.Equal(Config.D.codigo, new JavaScriptSerializer().Deserialize<ConfigDatos>(File.ReadAllText(App.RutaConfig)).codigo);
+            Assert.Equal(Config.D.codigo, Conector.Guardado().codigo);
         }
 
         [Fact]
