@@ -68,15 +68,18 @@ namespace Obdano.ConectorCaja
                 switch (c)
                 {
                     case '"': enTexto = true; sb.Append(c); break;
-                    case '{': case '[': sb.Append(c); nivel++; sb.Append("\r\n").Append(new string(' ', nivel * 2)); break;
+                    case '{': case '[':
+                        sb.Append(c);
+                        // An empty object or array stays on one line: "{}", not "{\r\n}".
+                        if (i + 1 < json.Length && (json[i + 1] == '}' || json[i + 1] == ']')) { sb.Append(json[++i]); break; }
+                        nivel++; sb.Append("\r\n").Append(new string(' ', nivel * 2)); break;
                     case '}': case ']': nivel--; sb.Append("\r\n").Append(new string(' ', nivel * 2)).Append(c); break;
                     case ',': sb.Append(c).Append("\r\n").Append(new string(' ', nivel * 2)); break;
                     case ':': sb.Append(": "); break;
                     default: sb.Append(c); break;
                 }
             }
-            // Puts empty objects and arrays back on one line, for example "{\r\n}" becomes "{}".
-            return Regex.Replace(sb.ToString(), @"([\[{])\s+([\]}])", "$1$2");
+            return sb.ToString();
         }
     }
 
