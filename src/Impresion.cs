@@ -98,7 +98,7 @@ namespace Obdano.ConectorCaja
             {
                 var ps = new PrinterSettings();
                 // Returns "" if the printer settings cannot be read.
-                return ps.IsDefaultPrinter ? ps.PrinterName : ps.PrinterName;   // PrinterName ya es la predeterminada cuando IsDefaultPrinter
+                return ps.PrinterName;   // una PrinterSettings nueva ya apunta a la predeterminada
             }
             catch { return ""; }
         }
