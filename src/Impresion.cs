@@ -23,7 +23,7 @@ namespace Obdano.ConectorCaja
         /// reference.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        class DOCINFOW
+        class DOC_INFO_1
         {
             [MarshalAs(UnmanagedType.LPWStr)] public string pDocName;
             [MarshalAs(UnmanagedType.LPWStr)] public string pOutputFile;
@@ -67,7 +67,7 @@ namespace Obdano.ConectorCaja
         static extern bool ClosePrinter(IntPtr hPrinter);
 
         [DllImport("winspool.drv", SetLastError = true, CharSet = CharSet.Unicode)]
-        static extern int StartDocPrinter(IntPtr hPrinter, int level, [In, MarshalAs(UnmanagedType.LPStruct)] DOCINFOW di);
+        static extern int StartDocPrinter(IntPtr hPrinter, int level, [In, MarshalAs(UnmanagedType.LPStruct)] DOC_INFO_1 di);
 
         [DllImport("winspool.drv", SetLastError = true)]
         static extern bool EndDocPrinter(IntPtr hPrinter);
@@ -190,7 +190,7 @@ namespace Obdano.ConectorCaja
                         }
                     }
 
-                    var di = new DOCINFOW();
+                    var di = new DOC_INFO_1();
                     di.pDocName = documento;
                     di.pDataType = "RAW";
                     di.pOutputFile = archivoSalida;
