@@ -139,7 +139,7 @@ namespace Obdano.ConectorCaja
                 case 1905:
                 case 1906: return "La impresora \"" + impresora + "\" fue eliminada o está pendiente de eliminación en Windows.";
             }
-            return "Windows no pudo imprimir en \"" + impresora + "\" (error " + codigo + ": " + new System.ComponentModel.Win32Exception(codigo).Message + ").";
+            return "Windows no pudo imprimir en \"" + impresora + "\" (error " + codigo + ": " + new Win32Exception(codigo).Message + ").";
         }
 
         /// <summary>

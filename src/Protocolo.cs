@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -51,7 +50,7 @@ namespace Obdano.ConectorCaja
         // Formato legible para humanos; el programa no depende de esto, solo el usuario.
         public static string Indentar(string json)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             int nivel = 0; bool enTexto = false;
             for (int i = 0; i < json.Length; i++)
             {
